@@ -1,4 +1,3 @@
-using Ixtevia.PingPro.App.Infrastructure;
 using Ixtevia.PingPro.Core.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -21,7 +21,7 @@ public sealed class MonitoringRowViewModel : ObservableObject
     public PointStatus Status => Snapshot.Status;
     public string StatusText => Status switch
     {
-        PointStatus.Online => "Online", PointStatus.Offline => "Offline", PointStatus.LossDetected => "Com perda", PointStatus.HighLatency => "Latência alta", PointStatus.Paused => "Pausado", _ => "Aguardando"
+        PointStatus.Online => "Online", PointStatus.Offline => "Offline", PointStatus.PacketLoss => "Com perda", PointStatus.HighLatency => "Latência alta", PointStatus.Paused => "Pausado", _ => "Aguardando"
     };
     public int? Ttl => Snapshot.Runtime.Ttl;
     public long? CurrentRttMs => Snapshot.Runtime.CurrentRttMs;
@@ -47,7 +47,7 @@ public sealed class MonitoringRowViewModel : ObservableObject
     {
         PointStatus.Online => "#10A943",
         PointStatus.Offline => "#FF3A38",
-        PointStatus.LossDetected or PointStatus.HighLatency => "#F3A300",
+        PointStatus.PacketLoss or PointStatus.HighLatency => "#F3A300",
         _ => "#8895A7"
     };
     public string RttSummary => MinimumRttMs is null ? "—" : $"{MinimumRttMs} / {MaximumRttMs} / {AverageRttMs} ms";

@@ -19,13 +19,13 @@ public sealed class MonitoringViewModel : ObservableObject
     private sealed class RowComparer(string? property, ListSortDirection direction) : IComparer
     {
         /// <summary>
-        /// Lower ranks sort first. Pending and any other status get 5, which places them after
+        /// Lower ranks sort first. Unknown and any other status get 5, which places them after
         /// Paused.
         /// </summary>
         private static int Rank(PointStatus status) => status switch
         {
             PointStatus.Offline => 0,
-            PointStatus.Loss => 1,
+            PointStatus.PacketLoss => 1,
             PointStatus.HighLatency => 2,
             PointStatus.Online => 3,
             PointStatus.Paused => 4,
@@ -124,11 +124,11 @@ public sealed class MonitoringViewModel : ObservableObject
     [
         new("Todos os status", null),
         new("Offline", PointStatus.Offline),
-        new("Com perda", PointStatus.Loss),
+        new("Com perda", PointStatus.PacketLoss),
         new("Latência alta", PointStatus.HighLatency),
         new("Online", PointStatus.Online),
         new("Pausado", PointStatus.Paused),
-        new("Aguardando", PointStatus.Pending)
+        new("Aguardando", PointStatus.Unknown)
     ];
 
     public MonitoringViewModel(IEnumerable<MonitoringSnapshot> snapshots)
@@ -457,10 +457,10 @@ public sealed class MonitoringViewModel : ObservableObject
             && preferences.LastDetailsPanelHeight > 0
             ? Math.Min(preferences.LastDetailsPanelHeight, 900)
             : 180;
-        // If the stored numeric value is not a defined RowDensity, Standard is used instead.
+        // If the stored numeric value is not a defined RowDensity, Normal is used instead.
         Density = Enum.IsDefined<RowDensity>(preferences.Density)
             ? preferences.Density
-            : RowDensity.Standard;
+            : RowDensity.Normal;
     }
 
     public Task SavePreferencesAsync(ISettingsRepository repository) =>

@@ -1,0 +1,10 @@
+namespace Ixtevia.PingPro.App.ViewModels;
+
+public enum HistoryStateFilter
+{
+    All,
+
+    Open,
+
+    Closed
+}
