@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Ixtevia.PingPro.App.Services;
 using Ixtevia.PingPro.App.ViewModels;

@@ -8,6 +8,7 @@ using Ixtevia.PingPro.Core.Abstractions;
 using Ixtevia.PingPro.Core.Domain;
 using Ixtevia.PingPro.Core.Monitoring;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Windows.Threading;
 using Serilog;
@@ -249,7 +250,7 @@ public sealed class AppCompositionRoot : IAsyncDisposable
         Exception? failure = null;
         // Queued history is drained, then the final runtime save, then notifications, then the
         // licence checkpoint. Every stage runs even if an earlier one throws.
-        foreach (Func<Task> stage in [() => _persistence.DisposeAsync().AsTask(), () => SaveRuntimeAsync(true), () => _notifications.DisposeAsync().AsTask(), _license.CheckpointAsync])
+        foreach (Func<Task> stage in (Func<Task>[])[() => _persistence.DisposeAsync().AsTask(), () => SaveRuntimeAsync(true), () => _notifications.DisposeAsync().AsTask(), _license.CheckpointAsync])
         {
             try { await stage(); }
             catch (Exception error) { failure ??= error; OnFault(this, error); }

@@ -9,7 +9,7 @@ public sealed class MainViewModel : ObservableObject
     public string VersionText => $"Versão {typeof(MainViewModel).Assembly.GetName().Version?.ToString(3)}";
 
     public SettingsViewModel Settings { get; set; } = null!;
-    public RecoveryViewModel Recovery { get; set; } = null!;
+    public RecoveryViewModel? Recovery { get; set; }
     private LicenseViewModel _license = null!;
     public LicenseViewModel License { get => _license; set => SetProperty(ref _license, value); }
     public AlertsViewModel Alerts { get; set; } = null!;

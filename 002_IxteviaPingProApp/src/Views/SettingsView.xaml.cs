@@ -123,7 +123,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
             {
                 UpdateCheckStatus.UpToDate => "Você está na versão mais recente.",
                 UpdateCheckStatus.Available =>
-                    $"Versão {_manifest.Version} disponível.\n" +
+                    $"Versão {_manifest!.Version} disponível.\n" +
                     string.Join("\n", _manifest.ReleaseNotes),
                 _ => "Atualização indisponível. Continue usando o aplicativo e tente novamente mais tarde."
             };
