@@ -1,27 +1,32 @@
 using System.Collections.Concurrent;
-using Ixtevia.PingPro.Core.Abstractions;
 using Ixtevia.PingPro.Core.Domain;
 using Ixtevia.PingPro.Core.Monitoring;
+using Ixtevia.PingPro.Infrastructure.Licensing;
 using Ixtevia.PingPro.Infrastructure.Network;
+using Ixtevia.PingPro.Infrastructure.Persistence;
 
 namespace Ixtevia.PingPro.Tests.Monitoring;
 
-/// <summary>Real ICMP to 127.0.0.1 and a name under .invalid that never resolves.</summary>
-public sealed class MonitoringCoordinatorTests
+/// <summary>Real ICMP to 127.0.0.1 and a name under .invalid that never resolves, gated by the real trial.</summary>
+public sealed class MonitoringCoordinatorTests : IDisposable
 {
+    // The public key embedded in the App; its private key is the vendor's and exists nowhere here.
+    private const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA6A/PT9nO7XP+XQ52fI7E\nFrGczKAOGA4POmdN9j+QpEcUggiGel3F/ZCd2jd73yY81jcfiUZEJiezXNCTpByd\n5UF3pFegnVV84dxKVASDaIZNcDeI/tZynBEVOV6xsv0WAXT1a5XeclI4RDQ8eVfJ\nqDwXtr/FLvEHdX9hlUxjcdnUVZN1Muv8gaBKjd22RHqTbYEbW87a252TQhyjUE8y\n+vXVliublTTy+6PVifG5tQ6ms4CUa++uBGp+LrPP84fdCgPOhhcveORGy075C+kR\ndhpYGUvjpGaOLg0uJ7T19BGKCqknCCQioY5x1G35U9t2HZgTfA+fOZywtuCLax9t\nG6n+Y8SJK1+Ue3mLQZ23x2jODr9hnXbxXkRq8vI8CT8xCEJTJ33Fp4rDKVGkyZBo\nj3uAYyB/JiQGckrxzzBEZF+s73OWre/KUYoqjwiZJnafl/PZelad+vzZSp4MZhH/\n4+VEvq708rfIvsfSctEKi4G1EwV02wQT4C7wGvR6VRPxAgMBAAE=\n-----END PUBLIC KEY-----";
+
+    private readonly TempDirectory _temp = new();
+    private readonly TestClock _clock = new(DateTimeOffset.UtcNow);
     private readonly ConcurrentQueue<AvailabilityEvent> _events = new();
+    private LicenseService _license = null!;
 
-    private sealed class OpenGate : ILicenseGate
-    {
-        public bool CanMonitor => true;
-        public string InstallationId => "id";
-        public int? TrialDaysRemaining => 7;
-        public string StatusText => "";
-    }
+    public void Dispose() => _temp.Dispose();
 
-    private MonitoringCoordinator Create(MonitoringSettings settings, params MonitoredPoint[] points)
+    private async Task<MonitoringCoordinator> CreateAsync(MonitoringSettings settings, params MonitoredPoint[] points)
     {
-        var coordinator = new MonitoringCoordinator(new SystemPingTransport(), settings, new OpenGate());
+        var factory = new SqliteConnectionFactory(Path.Combine(_temp.Path, "pingpro.db"));
+        await new DatabaseMigrator(factory).InitializeAsync();
+        _license = await LicenseService.CreateAsync(factory, new TrialStateStore(factory,
+            Path.Combine(_temp.Path, "trial.dat"), Path.Combine(_temp.Path, "legacy.dat")), _clock, "id", PublicKeyPem);
+        var coordinator = new MonitoringCoordinator(new SystemPingTransport(), settings, _license);
         coordinator.AvailabilityChanged += (_, entry) => _events.Enqueue(entry);
         coordinator.ReplacePoints(points);
         return coordinator;
@@ -46,7 +51,7 @@ public sealed class MonitoringCoordinatorTests
     public async Task Started_coordinator_shows_loopback_point_online()
     {
         var point = Point("127.0.0.1");
-        await using var coordinator = Create(new(), point);
+        await using var coordinator = await CreateAsync(new(), point);
         await coordinator.StartAsync();
         await Until(() => Of(coordinator, point).Status == PointStatus.Online);
     }
@@ -55,7 +60,7 @@ public sealed class MonitoringCoordinatorTests
     public async Task Unresolvable_point_raises_one_outage_after_failures_to_offline()
     {
         var point = Point("x.invalid");
-        await using var coordinator = Create(new() { FailuresToOffline = 2 }, point);
+        await using var coordinator = await CreateAsync(new() { FailuresToOffline = 2 }, point);
         await coordinator.StartAsync();
         await Until(() => Of(coordinator, point).Sent >= 4);
         await coordinator.PauseAsync();
@@ -69,7 +74,7 @@ public sealed class MonitoringCoordinatorTests
     public async Task Replaced_points_are_followed_while_running()
     {
         MonitoredPoint paused = Point("127.0.0.1", paused: true), active = Point("127.0.0.1");
-        await using var coordinator = Create(new(), paused, active);
+        await using var coordinator = await CreateAsync(new(), paused, active);
         await coordinator.StartAsync();
         await Until(() => Of(coordinator, active).Sent >= 2);
         Assert.Equal(0, Of(coordinator, paused).Sent);
@@ -77,6 +82,7 @@ public sealed class MonitoringCoordinatorTests
 
         coordinator.ReplacePoints([paused with { IsPaused = false }, active with { IsPaused = true }]);
         var frozen = Of(coordinator, active).Sent;
+        Assert.True(frozen >= 2);
         await Until(() => Of(coordinator, paused).Sent >= 3);
         // The paused point keeps its counters and is no longer probed.
         Assert.Equal(frozen, Of(coordinator, active).Sent);
@@ -86,16 +92,36 @@ public sealed class MonitoringCoordinatorTests
     public async Task UpdateThresholds_keeps_the_counters()
     {
         var point = Point("x.invalid");
-        await using var coordinator = Create(new() { FailuresToOffline = 50 }, point);
+        await using var coordinator = await CreateAsync(new() { FailuresToOffline = 50 }, point);
         await coordinator.StartAsync();
         await Until(() => Of(coordinator, point).Sent >= 2);
         await coordinator.PauseAsync();
         var failures = coordinator.Checkpoints.Single().Runtime.ConsecutiveFailures;
 
         coordinator.UpdateThresholds(failures + 1, 1);
+        Assert.Equal(failures, Of(coordinator, point).Sent);
         await coordinator.StartAsync();
         await Until(() => !_events.IsEmpty);
         // The outage opens on the first probe after the change, so no failure was forgotten.
         Assert.Equal(failures + 1, Assert.Single(_events).Snapshot.Sent);
+    }
+
+    [Fact]
+    public async Task A_run_stops_probing_when_the_trial_ends_and_start_is_refused()
+    {
+        var point = Point("127.0.0.1");
+        await using var coordinator = await CreateAsync(new(), point);
+        await coordinator.StartAsync();
+        await Until(() => Of(coordinator, point).Sent >= 1);
+
+        _clock.UtcNow += TimeSpan.FromDays(8);
+        _license.Refresh();
+        // A probe already past the gate may still land; after it nothing more is sent.
+        await Task.Delay(300);
+        var sent = Of(coordinator, point).Sent;
+        await Task.Delay(750);
+        Assert.Equal(sent, Of(coordinator, point).Sent);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(coordinator.StartAsync);
+        Assert.Equal(_license.StatusText, refused.Message);
     }
 }
