@@ -9,9 +9,6 @@ namespace Ixtevia.PingPro.Tests.Licensing;
 
 public sealed class LicenseServiceTests : IDisposable
 {
-    // The public key embedded in the App; its private key is the vendor's and exists nowhere here.
-    private const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA6A/PT9nO7XP+XQ52fI7E\nFrGczKAOGA4POmdN9j+QpEcUggiGel3F/ZCd2jd73yY81jcfiUZEJiezXNCTpByd\n5UF3pFegnVV84dxKVASDaIZNcDeI/tZynBEVOV6xsv0WAXT1a5XeclI4RDQ8eVfJ\nqDwXtr/FLvEHdX9hlUxjcdnUVZN1Muv8gaBKjd22RHqTbYEbW87a252TQhyjUE8y\n+vXVliublTTy+6PVifG5tQ6ms4CUa++uBGp+LrPP84fdCgPOhhcveORGy075C+kR\ndhpYGUvjpGaOLg0uJ7T19BGKCqknCCQioY5x1G35U9t2HZgTfA+fOZywtuCLax9t\nG6n+Y8SJK1+Ue3mLQZ23x2jODr9hnXbxXkRq8vI8CT8xCEJTJ33Fp4rDKVGkyZBo\nj3uAYyB/JiQGckrxzzBEZF+s73OWre/KUYoqjwiZJnafl/PZelad+vzZSp4MZhH/\n4+VEvq708rfIvsfSctEKi4G1EwV02wQT4C7wGvR6VRPxAgMBAAE=\n-----END PUBLIC KEY-----";
-
     private readonly TempDirectory _temp = new();
     private readonly TestClock _clock = new(new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero));
     private readonly SqliteConnectionFactory _factory;
@@ -26,7 +23,7 @@ public sealed class LicenseServiceTests : IDisposable
     {
         await new DatabaseMigrator(_factory).InitializeAsync();
         var store = new TrialStateStore(_factory, Path.Combine(_temp.Path, "data", "trial.dat"), LegacyPath);
-        return await LicenseService.CreateAsync(_factory, store, _clock, "ABCD-1234", PublicKeyPem);
+        return await LicenseService.CreateAsync(_factory, store, _clock, "ABCD-1234", TestSupport.VendorPublicKeyPem);
     }
 
     private async Task<long> ExecuteAsync(string sql)

@@ -10,9 +10,6 @@ namespace Ixtevia.PingPro.Tests.Monitoring;
 /// <summary>Real ICMP to 127.0.0.1 and a name under .invalid that never resolves, gated by the real trial.</summary>
 public sealed class MonitoringCoordinatorTests : IDisposable
 {
-    // The public key embedded in the App; its private key is the vendor's and exists nowhere here.
-    private const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA6A/PT9nO7XP+XQ52fI7E\nFrGczKAOGA4POmdN9j+QpEcUggiGel3F/ZCd2jd73yY81jcfiUZEJiezXNCTpByd\n5UF3pFegnVV84dxKVASDaIZNcDeI/tZynBEVOV6xsv0WAXT1a5XeclI4RDQ8eVfJ\nqDwXtr/FLvEHdX9hlUxjcdnUVZN1Muv8gaBKjd22RHqTbYEbW87a252TQhyjUE8y\n+vXVliublTTy+6PVifG5tQ6ms4CUa++uBGp+LrPP84fdCgPOhhcveORGy075C+kR\ndhpYGUvjpGaOLg0uJ7T19BGKCqknCCQioY5x1G35U9t2HZgTfA+fOZywtuCLax9t\nG6n+Y8SJK1+Ue3mLQZ23x2jODr9hnXbxXkRq8vI8CT8xCEJTJ33Fp4rDKVGkyZBo\nj3uAYyB/JiQGckrxzzBEZF+s73OWre/KUYoqjwiZJnafl/PZelad+vzZSp4MZhH/\n4+VEvq708rfIvsfSctEKi4G1EwV02wQT4C7wGvR6VRPxAgMBAAE=\n-----END PUBLIC KEY-----";
-
     private readonly TempDirectory _temp = new();
     private readonly TestClock _clock = new(DateTimeOffset.UtcNow);
     private readonly ConcurrentQueue<AvailabilityEvent> _events = new();
@@ -25,7 +22,7 @@ public sealed class MonitoringCoordinatorTests : IDisposable
         var factory = new SqliteConnectionFactory(Path.Combine(_temp.Path, "pingpro.db"));
         await new DatabaseMigrator(factory).InitializeAsync();
         _license = await LicenseService.CreateAsync(factory, new TrialStateStore(factory,
-            Path.Combine(_temp.Path, "trial.dat"), Path.Combine(_temp.Path, "legacy.dat")), _clock, "id", PublicKeyPem);
+            Path.Combine(_temp.Path, "trial.dat"), Path.Combine(_temp.Path, "legacy.dat")), _clock, "id", TestSupport.VendorPublicKeyPem);
         var coordinator = new MonitoringCoordinator(new SystemPingTransport(), settings, _license);
         coordinator.AvailabilityChanged += (_, entry) => _events.Enqueue(entry);
         coordinator.ReplacePoints(points);
