@@ -1,5 +1,6 @@
 using System.Text;
 using Ixtevia.PingPro.Core.Domain;
+using Ixtevia.PingPro.Infrastructure.Persistence;
 using Ixtevia.PingPro.Infrastructure.Reporting;
 
 namespace Ixtevia.PingPro.Tests.Reporting;
@@ -48,5 +49,25 @@ public sealed class PointsCsvTests
         await File.WriteAllTextAsync(path, "Name;Target;Latitude\nA;10.0.0.1;-23,55\n");
         var bad = await Assert.ThrowsAsync<InvalidDataException>(() => PointsCsv.ImportAsync(path));
         Assert.StartsWith("Linha 2: valor inválido em Latitude", bad.Message);
+    }
+
+    [Fact]
+    public async Task Imported_file_updates_a_known_point_and_adds_a_new_one_in_storage()
+    {
+        using var folder = new TempDirectory();
+        var factory = new SqliteConnectionFactory(Path.Combine(folder.Path, "pingpro.db"));
+        await new DatabaseMigrator(factory).InitializeAsync();
+        var points = new SqlitePointRepository(factory);
+        var known = MonitoredPoint.Create("Matriz", "10.0.0.1");
+        await points.UpsertAsync(known);
+        var path = Path.Combine(folder.Path, "p.csv");
+        await File.WriteAllTextAsync(path, $"Id;Name;Target\n{known.Id};Matriz nova;10.0.0.9\n;Filial;10.0.0.2\n");
+
+        await points.UpsertManyAsync(await PointsCsv.ImportAsync(path));
+
+        var stored = await points.GetAllAsync();
+        Assert.Equal(2, stored.Count);
+        Assert.Equal(known with { Name = "Matriz nova", Target = "10.0.0.9" }, stored.Single(x => x.Id == known.Id));
+        Assert.Contains(stored, x => x.Name == "Filial" && x.Id != known.Id);
     }
 }
