@@ -57,12 +57,7 @@ public sealed class DatabaseMaintenance(AppPaths paths)
         var factory = new SqliteConnectionFactory(database);
         await new DatabaseMigrator(factory).InitializeAsync();
         // The SMTP password is protected outside the database, so the alerts page must ask for it again.
-        await using var connection = await factory.OpenAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = "INSERT OR REPLACE INTO settings (key, value) VALUES ($key, $value)";
-        command.Parameters.AddWithValue("$key", "smtp.requiresPassword");
-        command.Parameters.AddWithValue("$value", "true");
-        await command.ExecuteNonQueryAsync();
+        await new SqliteSettingsRepository(factory).SetAsync("smtp.requiresPassword", true);
         return kept;
     }
 

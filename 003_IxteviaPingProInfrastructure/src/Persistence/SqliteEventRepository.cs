@@ -45,11 +45,7 @@ public sealed class SqliteEventRepository(SqliteConnectionFactory factory) : IEv
         command.Parameters.AddWithValue("$from", fromUtc.ToUnixTimeMilliseconds());
         command.Parameters.AddWithValue("$to", toUtc.ToUnixTimeMilliseconds());
         command.Parameters.AddWithValue("$pointId", (object?)pointId?.ToString() ?? DBNull.Value);
-        List<AvailabilityEvent> events = [];
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            events.Add(JsonSerializer.Deserialize<AvailabilityEvent>(reader.GetString(0))!);
-        return events;
+        return await SqliteConnectionFactory.ReadJsonAsync<AvailabilityEvent>(command, cancellationToken);
     }
 
     /// <summary>

@@ -14,11 +14,7 @@ public sealed class SqlitePointRepository(SqliteConnectionFactory factory) : IPo
         await using var command = connection.CreateCommand();
         // The upsert keeps each row's rowid, so points come back in the order they were added.
         command.CommandText = "SELECT data FROM points ORDER BY rowid";
-        List<MonitoredPoint> points = [];
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            points.Add(JsonSerializer.Deserialize<MonitoredPoint>(reader.GetString(0))!);
-        return points;
+        return await SqliteConnectionFactory.ReadJsonAsync<MonitoredPoint>(command, cancellationToken);
     }
 
     public Task UpsertAsync(MonitoredPoint point, CancellationToken cancellationToken = default) =>

@@ -14,11 +14,7 @@ public sealed class SqliteRuntimeRepository(SqliteConnectionFactory factory)
         await using var connection = await factory.OpenAsync(cancellationToken);
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT data FROM runtime";
-        List<MonitoringCheckpoint> checkpoints = [];
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-            checkpoints.Add(JsonSerializer.Deserialize<MonitoringCheckpoint>(reader.GetString(0))!);
-        return checkpoints;
+        return await SqliteConnectionFactory.ReadJsonAsync<MonitoringCheckpoint>(command, cancellationToken);
     }
 
     /// <summary>
