@@ -28,26 +28,16 @@ public sealed class DataPortabilityActions(MainWindow window)
         ViewModel.StatusMessage = $"{files.Count} relatório(s) gerado(s) em {dialog.FolderName}.";
     });
 
-    public void CopySummary()
+    /// <summary>Synchronous work: RunAsync completes before it returns, its errors already shown.</summary>
+    public void CopySummary() => _ = RunAsync("Summary", "Não foi possível copiar o resumo: ", () =>
     {
-        if (_window.DataOperationInProgress) return;
-        _window.DataOperationInProgress = true;
-        try
+        if (Selection() is { } selection)
         {
-            if (Selection() is not { } selection) return;
             new ClipboardService().Copy(OperatorReportBuilder.BuildSummary(selection));
             ViewModel.StatusMessage = $"Resumo de {selection.Count} ponto(s) copiado para a área de transferência.";
         }
-        catch (Exception exception)
-        {
-            LoggingBootstrapper.Report("Summary", exception);
-            ViewModel.StatusMessage = "Não foi possível copiar o resumo: " + exception.Message;
-        }
-        finally
-        {
-            _window.DataOperationInProgress = false;
-        }
-    }
+        return Task.CompletedTask;
+    });
 
     public Task ImportPointsAsync() => RunAsync("Import", "Não foi possível importar os pontos: ", async () =>
     {
