@@ -69,6 +69,8 @@ public partial class FirstRunWindow : Window
         // Same registration as the settings page, so the box ticked here is what Windows does.
         new StartupRegistrationService().SetEnabled(_settings.StartWithWindows, Environment.ProcessPath, _settings.StartMinimized);
         await _root.FirstRun.FinishAsync();
+        // FinishAsync stores the last step's start choice; reloading keeps the next settings save from writing the old one back.
+        await _settings.InitializeAsync();
         Close();
     });
 

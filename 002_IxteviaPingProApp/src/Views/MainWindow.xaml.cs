@@ -72,7 +72,13 @@ public partial class MainWindow : Window
         _stopping = true;
         try
         {
-            if (Composition is { } composition) await composition.DisposeAsync();
+            if (Composition is { } composition)
+            {
+                // The monitoring layout is otherwise saved only with the settings page.
+                try { await composition.SavePreferencesAsync(); }
+                catch (Exception exception) { LoggingBootstrapper.Report("Shutdown", exception); }
+                await composition.DisposeAsync();
+            }
         }
         catch (Exception exception)
         {
