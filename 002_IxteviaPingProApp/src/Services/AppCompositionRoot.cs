@@ -158,6 +158,7 @@ public sealed class AppCompositionRoot : IAsyncDisposable
             await Task.Run(_license.CheckpointAsync);
             _lastCheckpoint = DateTimeOffset.UtcNow;
         }
+        catch (Exception error) { OnFault(this, error); }
         finally { _checkpointing = false; }
     }
 
