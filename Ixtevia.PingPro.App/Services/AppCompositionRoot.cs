@@ -20,7 +20,7 @@ public sealed class AppCompositionRoot : IAsyncDisposable
 {
     private readonly MainViewModel _viewModel;
     private readonly LicenseService _license;
-    private readonly SqliteRuntimeRepository _runtime = null!;
+    private readonly SqliteRuntimeRepository _runtime;
     private readonly SemaphoreSlim _runtimeWrites = new(1, 1);
     private DateTimeOffset _lastRuntimeSave;
     private DateTimeOffset _lastCheckpoint;
@@ -29,8 +29,8 @@ public sealed class AppCompositionRoot : IAsyncDisposable
     private bool _runtimeReady;
     private readonly SqliteSettingsRepository _settings;
     private readonly DispatcherTimer _timer;
-    private readonly AvailabilityPersistenceService _persistence = null!;
-    private readonly AvailabilityNotificationService _notifications = null!;
+    private readonly AvailabilityPersistenceService _persistence;
+    private readonly AvailabilityNotificationService _notifications;
     private readonly ConcurrentQueue<AvailabilityEvent> _events = new();
     private Task? _disposeTask;
 

@@ -124,8 +124,8 @@ public sealed class HistoryViewModel : ObservableObject
         OldestLocal = oldest?.ToLocalTime();
         // The size adds the write-ahead file beside the database, so it is only an estimate; files
         // that are absent count as zero.
-        var files = new[] { databasePath, databasePath + "-wal" }.Where(File.Exists).Sum(path => new FileInfo(path).Length);
-        DatabaseSizeText = $"Banco: {files / 1024.0 / 1024.0:N2} MB (aproximado)";
+        var sizeBytes = new[] { databasePath, databasePath + "-wal" }.Where(File.Exists).Sum(path => new FileInfo(path).Length);
+        DatabaseSizeText = $"Banco: {sizeBytes / 1024.0 / 1024.0:N2} MB (aproximado)";
         Filter();
         StatusMessage = $"{Rows.Count} registros no filtro · {RecordCount} registros no histórico";
         // An empty property name tells bindings that every property changed, which covers

@@ -321,29 +321,26 @@ public partial class MonitoringView : System.Windows.Controls.UserControl
 
     private void RestoreLayout(object sender, RoutedEventArgs e)
     {
-        var model = (MonitoringViewModel)DataContext;
-        model.DetailsPanelHeight = 355;
-        model.Density = RowDensity.Compact;
+        ViewModel.DetailsPanelHeight = 355;
+        ViewModel.Density = RowDensity.Compact;
     }
 
     private void ResetFilters(object sender, RoutedEventArgs e)
     {
-        var model = (MonitoringViewModel)DataContext;
-        model.SearchText = "";
-        model.StatusFilter = null;
-        model.OperatorFilter = "Todas as operadoras";
-        model.PointScope = "Todos os pontos";
+        ViewModel.SearchText = "";
+        ViewModel.StatusFilter = null;
+        ViewModel.OperatorFilter = "Todas as operadoras";
+        ViewModel.PointScope = "Todos os pontos";
     }
 
     private void SelectAllVisible(object sender, RoutedEventArgs e)
     {
-        var model = (MonitoringViewModel)DataContext;
         // A mixed or empty selection (null or false) selects all visible rows; only a full
         // selection clears them.
-        model.SelectVisible(!model.VisibleSelectionState.GetValueOrDefault());
+        ViewModel.SelectVisible(!ViewModel.VisibleSelectionState.GetValueOrDefault());
     }
-    private void SelectVisible(object sender, RoutedEventArgs e) => ((MonitoringViewModel)DataContext).SelectVisible(true);
-    private void ClearSelection(object sender, RoutedEventArgs e) => ((MonitoringViewModel)DataContext).ClearSelection();
+    private void SelectVisible(object sender, RoutedEventArgs e) => ViewModel.SelectVisible(true);
+    private void ClearSelection(object sender, RoutedEventArgs e) => ViewModel.ClearSelection();
 
     private void OpenExportMenu(object sender, RoutedEventArgs e)
     {

@@ -20,7 +20,7 @@ public sealed record MonitoringSnapshot(MonitoredPoint Point, PointRuntimeState 
     /// </summary>
     public decimal LossPercent => Sent == 0
         ? 0
-        : ((decimal)(Sent - Responded) * 100m) / Sent;
+        : (Sent - Responded) * 100m / Sent;
 
     public DateTimeOffset? LastTestUtc => Runtime.LastTestUtc;
 

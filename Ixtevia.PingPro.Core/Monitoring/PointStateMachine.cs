@@ -122,12 +122,12 @@ public sealed class PointStateMachine
     else if (_openEvent is null)
     {
       // The window is never empty here, because the current sample was just enqueued.
-      decimal fault = _quality.Count(x => !x.Success) * 100m / _quality.Count;
+      decimal lossPercent = _quality.Count(x => !x.Success) * 100m / _quality.Count;
       var okSamples = _quality.Where(x => x.Success).ToArray();
       decimal averageRtt = okSamples.Length == 0 ? 0 : okSamples.Average(x => (decimal)x.RoundtripTimeMs!.Value);
       PointStatus status;
       // Loss is checked before latency; an equal value does not trigger either status.
-      if (fault > _point.PacketLossThresholdPercent)
+      if (lossPercent > _point.PacketLossThresholdPercent)
         status = PointStatus.PacketLoss;
       else if (rtt > _point.HighLatencyMs || averageRtt > _point.HighLatencyMs)
         status = PointStatus.HighLatency;
